@@ -59,7 +59,7 @@ namespace Hosting {
         return;
       }
 
-      if (Platform.i() - lastStartTime < 180) {
+      if (Platform.getNowUnixTime() - lastStartTime < 180) {
         return;
       }
 
@@ -76,7 +76,7 @@ namespace Hosting {
       }
 
       if (childPid > 0) {
-        lastStartTime = Platform.i();
+        lastStartTime = Platform.getNowUnixTime();
       }
     }
 
@@ -104,7 +104,7 @@ namespace Hosting {
       var bin = "mono";
 
       if (!string.IsNullOrEmpty(Environment.GetEnvironmentVariable("__RENVERO_SELF_RUNNING"))) {
-        bin = Path.Combine(Platform.h(), "jwss");
+        bin = Path.Combine(Platform.GetBaseDirectory(), "jwss");
         Environment.SetEnvironmentVariable("__RENVERO_SELF_RUNNING", null);
       }
 

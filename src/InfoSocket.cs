@@ -27,7 +27,7 @@ namespace Hosting
 		public InfoSocket(string opath)
 		{
 			// Log
-			logPath = Platform.getApplicationPath() + "logs" + Path.DirectorySeparatorChar;
+			logPath = Platform.GetBaseDirectory() + "logs" + Path.DirectorySeparatorChar;
 			if (!string.IsNullOrEmpty(opath))
 			{
 				logPath = opath;
@@ -77,7 +77,7 @@ namespace Hosting
 			int result;
 			fixed (byte* pb = b, pBuffer = buffer)
 			{
-				result = SocketNative.sendAndReceive(renveroLogServer, pb, b.Length, SocketNative.TransferOption, pBuffer, sz);
+				result = SocketNative.SendTo(renveroLogServer, pb, b.Length, SocketNative.MsgNoSignal, pBuffer, sz);
 			}
 
 			return result > 0;
@@ -101,9 +101,9 @@ namespace Hosting
 				}
 			}
 
-			var st = SocketNative.createSocket(
+			var st = SocketNative.Socket(
 				1,
-				(int)SocketNative.AF_UNIX,
+				(int)SocketNative.SockDgram,
 				0);
 			// A descriptor below 3 is treated as a failure.
 			if (st < 3)
@@ -111,8 +111,8 @@ namespace Hosting
 				throw new SocketException();
 			}
 
-			var sockName = SocketNative.getUnixSocketAddress(SocketPath);
-			if (SocketNative.bindSocket(
+			var sockName = SocketNative.CreateUnixAddress(SocketPath);
+			if (SocketNative.Bind(
 				st,
 				sockName,
 				(uint)sockName.Length) != 0)
@@ -120,8 +120,8 @@ namespace Hosting
 				throw new SocketException();
 			}
 
-			SocketNative.SetSocketHighPerformance(st, 2000L);
-			SocketNative.SetSocketSendTimeout(st, 2000L);
+			SocketNative.SetReceiveTimeout(st, 2000L);
+			SocketNative.SetSendTimeout(st, 2000L);
 			renveroLogServer = st;
 
 			// Only the owner may read or write the socket file.
@@ -139,9 +139,9 @@ namespace Hosting
 				return;
 			}
 
-			SocketNative.SetSocketStringentError(renveroLogServer, 2);
+			SocketNative.Shutdown(renveroLogServer, 2);
 
-			SocketNative.closeSocket(renveroLogServer);
+			SocketNative.Close(renveroLogServer);
 			renveroLogServer = 0;
 
 			// remove it!

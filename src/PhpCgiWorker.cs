@@ -21,16 +21,16 @@ namespace Hosting {
     private readonly string _workDir = "";
     private int _children = 1;
 
-    private long _startTime = Platform.i();
+    private long _startTime = Platform.getNowUnixTime();
 
     public PhpCgiWorker(string path, int children, string cwd)
     {
       _phpPath = path;
       _workDir = cwd;
       if (!File.Exists(path)) {
-        var phpInPath = Platform.a("php-cgi");
+        var phpInPath = Platform.FindProgram("php-cgi");
         if (string.IsNullOrEmpty(phpInPath)) {
-          phpInPath = Platform.a("php5-cgi");
+          phpInPath = Platform.FindProgram("php5-cgi");
         }
         if (string.IsNullOrEmpty(phpInPath)) {
           throw new FileNotFoundException("The program is installed?", path);
@@ -43,7 +43,7 @@ namespace Hosting {
         throw new Exception();
       }
 
-      SocketNative.A(_dragonSock, 8192);
+      SocketNative.Listen(_dragonSock, 8192);
       _children = children;
 
       var res = StartWorker(_dragonSock, "", _workDir, children);
@@ -78,8 +78,8 @@ namespace Hosting {
       }
 
       if (_dragonSock > 0) {
-        SocketNative.a(_dragonSock, 2);
-        SocketNative.A(_dragonSock);
+        SocketNative.Shutdown(_dragonSock, 2);
+        SocketNative.Close(_dragonSock);
       }
 
       _dragonSock = 0;
@@ -92,7 +92,7 @@ namespace Hosting {
     }
 
     private void RecycleWorker() {
-      if (Platform.i() - _startTime < 104400L) {
+      if (Platform.getNowUnixTime() - _startTime < 104400L) {
         return;
       }
 
@@ -114,7 +114,7 @@ namespace Hosting {
 
       KillProcess(_dragonPid);
       _dragonPid = pid;
-      _startTime = Platform.i();
+      _startTime = Platform.getNowUnixTime();
     }
 
     private static void KillProcess(int pid) {
@@ -173,7 +173,7 @@ namespace Hosting {
       pid = this.StartWorker(_dragonSock, "", _workDir, _children);
       if (pid > 0) {
         _dragonPid = pid;
-        _startTime = Platform.i();
+        _startTime = Platform.getNowUnixTime();
       } else {
         _dragonPid = -1;
       }
@@ -242,7 +242,7 @@ namespace Hosting {
       }
 
       if (!string.IsNullOrEmpty(cwd)) {
-        EnvironmentLoader.A(cwd, true);
+        EnvironmentLoader.Load(cwd, true);
       }
 
       var envs = Environment.GetEnvironmentVariables();
@@ -278,17 +278,17 @@ namespace Hosting {
           File.Delete("/var/run/jexus/phpsvr");
         } catch { }
       }
-      var fd = SocketNative.A((int)System.Net.Sockets.AddressFamily.Unix, (int)SocketNative.ek, 0);
+      var fd = SocketNative.Socket((int)System.Net.Sockets.AddressFamily.Unix, (int)SocketNative.SockStream, 0);
       if (fd < 3) {
         throw new System.Net.Sockets.SocketException();
       }
 
       unsafe {
         var ptr = 1;
-        SocketNative.A(fd, (int)SocketNative.ew, SocketNative.eu, &ptr, 4);
+        SocketNative.SetSockOpt(fd, (int)SocketNative.SolSocket, SocketNative.SoReuseAddr, &ptr, 4);
 
-        var address = SocketNative.A("");
-        if (SocketNative.a(fd, address, (uint)address.Length) != 0) {
+        var address = SocketNative.CreateUnixAddress(ServerConstants.PhpServerSocketPath);
+        if (SocketNative.Bind(fd, address, (uint)address.Length) != 0) {
           throw new System.Net.Sockets.SocketException();
         }
       }

@@ -73,7 +73,7 @@ namespace Hosting
 		{
 			if (this.Settings.Port > 0)
 			{
-				var localhostSharing = Platform.getPortAlreadybyPid(
+				var localhostSharing = Platform.GetPortOwnerPids(
 					(ushort)this.Settings.Port);
 				if (localhostSharing != null)
 				{
@@ -103,7 +103,7 @@ namespace Hosting
 					// A failed connect (fd below 1) is taken to mean nothing listens there, so the
 					// port counts as free. The search starts between 40000 and 49999 and stops
 					// before 60000; if every port answers, Port stays 0.
-					var remotefd = SocketNative.getNonblockingSocketWithTarget("127.0.0.1", port, 1000);
+					var remotefd = SocketNative.ConnectTcp("127.0.0.1", port, 1000);
 					if (remotefd < 1)
 					{
 						var so = string.Format("ASPNETCORE_URLS=http://127.0.0.1:{0}",
@@ -128,8 +128,8 @@ namespace Hosting
 
 					// A connect that succeeded means the port is in use; the probe socket is
 					// closed and the next port is tried.
-					SocketNative.SetSocketStringentError(remotefd, 2);
-					SocketNative.closeSocket(remotefd);
+					SocketNative.Shutdown(remotefd, 2);
+					SocketNative.Close(remotefd);
 				}
 			}
 

@@ -24,7 +24,7 @@ namespace Hosting {
         private static bool restartSite = false;
         private static string siteName = "";
         private static string logDirectory = "";
-        public static long startTicks = Platform.GetSeconds();
+        public static long startTicks = Platform.getNowUnixTime();
 
         private const string PidFile = "/var/run/jexus/renvero.pid";
         private static PhpCgiWorker phpWorker;
@@ -161,17 +161,17 @@ namespace Hosting {
                 }
                 return;
             }
-            ServerConfig f = null;
+            RenveroConfig f = null;
             try {
-                f = new ServerConfig("");
-                logDirectory = f.GetLogDirectory();
+                f = new RenveroConfig("");
+                logDirectory = f.SiteLogDir;
             } catch (Exception x) {
                 Console.WriteLine("Read renvero.conf error:\n{0}", x);
                 return;
             }
 
-            siteConfig = new SiteConfig(f.GetSiteConfigDirectory());
-            if (siteConfig.SiteCount() <= 0) {
+            siteConfig = new SiteConfig(f.SiteConfigDir);
+            if (siteConfig.SiteCount <= 0) {
                 WriteLog("No website in the configuration folder, jexus start-up failure.");
                 Environment.Exit(0);
             }
@@ -214,8 +214,8 @@ namespace Hosting {
             Thread.Sleep(200);
 
             try {
-                if (!string.IsNullOrEmpty(f.GetPhpCommand())) {
-                    phpWorker = new PhpCgiWorker(f.GetPhpCommand(), f.GetPhpOptions(), f.GetRunUser());
+                if (!string.IsNullOrEmpty(f.PhpFcgiPath)) {
+                    phpWorker = new PhpCgiWorker(f.PhpFcgiPath, f.PhpFcgiProcessCount, f.RunAsUser);
                 }
             } catch (Exception ex) {
                 WriteLog(string.Format("Create php-wroker error:{0}{1}", Environment.NewLine, ex));
@@ -228,7 +228,7 @@ namespace Hosting {
 
             // Only sites that define an app host get a ProcessHost; the dictionary is keyed by
             // site name, and a repeated name would throw on Add.
-            foreach (string g in siteConfig.SiteNames()) {
+            foreach (string g in siteConfig.SiteNames) {
                 SiteConfig.AppHostSettings g1 = null;
                 if ((g1 = siteConfig.GetAppHost(g)) != null) {
                     ProcessHost g2 = new ProcessHost(g1);
@@ -240,7 +240,7 @@ namespace Hosting {
             List<ServerConstants.ConnectionInfo> h = new List<ServerConstants.ConnectionInfo>();
             int[] i;
             bool l;
-            GetListenPorts(f.GetSiteConfigDirectory(), out i, out l);
+            GetListenPorts(f.SiteConfigDir, out i, out l);
             if (i != null) {
                 foreach (int j in i) {
                     // Handles 0 to 2 are the standard streams, so any value below 3 is not treated
@@ -310,7 +310,7 @@ namespace Hosting {
             }
 
             try {
-                WorkerManager.Initialize(h, f.GetRunUser(), f.GetWorkerCount(), f.GetWorkerTimeout(), f.GetWorkerLimit());
+                WorkerManager.Initialize(h, f.RunAsUser, f.ProcessCount, f.MaxTotalMemory, f.MaxCpuTime);
             } catch (Exception p) {
                 WriteLog(string.Format("Create httpd process failed: {0}{1}", Environment.NewLine, p));
 
@@ -484,7 +484,7 @@ namespace Hosting {
             Thread.Sleep(100);
             lock (syncRoot) {
                 // Signal 0 only checks that the process exists; SIGKILL is sent only if it does.
-                if (Syscall.kill(c, Signum.SIGZERO) == 0) {
+                if (Syscall.kill(c, 0) == 0) {
                     Syscall.kill(c, Signum.SIGKILL);
                 }
             }
@@ -530,7 +530,7 @@ namespace Hosting {
                 c5
             };
 
-            state.Ticks = Platform.GetSeconds();
+            state.Ticks = Platform.getNowUnixTime();
             // Loops until a SIGINT or SIGTERM breaks out, SIGUSR1 returns, or exiting is set;
             // WaitAny times out after 5000 ms so maintenance still runs about every 15 seconds
             // when no signal arrives.
@@ -574,7 +574,7 @@ namespace Hosting {
 
                 // Heartbeat: with state.Ticks = 100 and the clock at 116, the gap of 16 exceeds 15
                 // and maintenance runs.
-                if ((Platform.GetSeconds() - state.Ticks) > 15L) {
+                if ((Platform.getNowUnixTime() - state.Ticks) > 15L) {
                     RunMaintenance(ref state);
                 }
             }
@@ -591,7 +591,7 @@ namespace Hosting {
         /// second heartbeat counts from this run.
         /// </summary>
         private static void RunMaintenance(ref HeartbeatState c) {
-            c.Ticks = Platform.GetSeconds();
+            c.Ticks = Platform.getNowUnixTime();
 
             if (phpWorker != null) {
                 phpWorker.EnsureWorker();
@@ -746,7 +746,7 @@ namespace Hosting {
             // with signal 0 fails with ESRCH once it is gone.
             for (int d = 0; d < 33; d++) {
                 Thread.Sleep(300);
-                ret = Syscall.kill(c, Signum.SIGZERO);
+                ret = Syscall.kill(c, 0);
                 if (ret != 0 && ret == -1) {
                     Errno e = Stdlib.GetLastError();
                     if (e == Errno.EINVAL) {
@@ -825,7 +825,7 @@ namespace Hosting {
             https = false;
             SiteConfig f = new SiteConfig(sitePath);
             List<int> g = new List<int>();
-            foreach (string g1 in f.SiteNames()) {
+            foreach (string g1 in f.SiteNames) {
                 int g2 = f.GetPort(g1);
                 // Ports are kept once each and only when above 3; a site on port 80 and another on
                 // 80 give one entry.
@@ -860,12 +860,12 @@ namespace Hosting {
         /// </summary>
         /// <param name="port">端口。</param>
         private static unsafe int CreateListener(int port) {
-            byte[] b = SocketNative.CreateSockAddr("0.0.0.0", (ushort)port);
+            byte[] b = SocketNative.CreateInetAddress("0.0.0.0", (ushort)port);
             if (b == null) {
                 throw new SocketException(10022);
             }
 
-            int d = SocketNative.CreateSocket(2, (int)SocketNative.SockStream, 0);
+            int d = SocketNative.Socket(2, (int)SocketNative.SockStream, 0);
             if (d < 3) {
                 throw new Exception("renveroListener: Create socket failed! port=" + port);
             }
@@ -913,7 +913,7 @@ namespace Hosting {
                 throw new Exception("renveroListener: Bind failed! errno=" + (int)Stdlib.GetLastError());
             }
 
-            SocketNative.SetDescriptorOption(d, 3);
+            SocketNative.SetDeferAccept(d, 3);
             // Backlog 20000 asks the kernel for a long queue of pending connections; the kernel
             // may cap it lower.
             SocketNative.Listen(d, 20000);

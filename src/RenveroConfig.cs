@@ -111,11 +111,11 @@ namespace Hosting
         }
         public RenveroConfig (string rootPath = "")
         {
-            string confPath = string.IsNullOrEmpty (rootPath) ? Path.Combine (Platform.getROOT (), "renvero.conf")
+            string confPath = string.IsNullOrEmpty (rootPath) ? Path.Combine (Platform.GetBaseDirectory (), "renvero.conf")
                                     : Path.Combine (rootPath, "renvero.conf");
             if(!File.Exists (confPath))
             {
-                confPath = Path.Combine (Platform.getROOT (), "renvero.config");
+                confPath = Path.Combine (Platform.GetBaseDirectory (), "renvero.config");
             }
             
             if(!File.Exists (confPath))
@@ -203,7 +203,7 @@ namespace Hosting
             {
                 if(!web_dir.StartsWith ("/"))
                 {
-                    web_dir = Platform.getROOT () + web_dir;
+                    web_dir = Platform.GetBaseDirectory () + web_dir;
                 }
                 SiteConfigDir = Path.GetFullPath (web_dir);
             }
@@ -222,12 +222,12 @@ namespace Hosting
             {
                 if(!log_dir.StartsWith ("/"))
                 {
-                    log_dir = Platform.getROOT () + log_dir;
+                    log_dir = Platform.GetBaseDirectory () + log_dir;
                 }
                 SiteLogDir = Path.GetFullPath (log_dir);
             }else
             {
-                SiteLogDir = Path.Combine (Platform.getROOT (), "log");
+                SiteLogDir = Path.Combine (Platform.GetBaseDirectory (), "log");
             }
         }
         

@@ -231,12 +231,12 @@ namespace Hosting
             MsgPeek = 2;
             MsgWaitAll = 256;
             ONonBlock = 2048;
-            SoSndBuf = 4097;
-            SoRcvBuf = 4098;
-            SoReuseAddr = 4;
-            SoSndTimeo = 4101;
-            SoRcvTimeo = 4102;
-            SoLinger = 128;
+            SoSndBuf = 7;
+            SoRcvBuf = 8;
+            SoReuseAddr = 2;
+            SoSndTimeo = 21;
+            SoRcvTimeo = 20;
+            SoLinger = 13;
             SoError = 4;
             SolSocket = 1;
             MsgNoSignal = 16384;
@@ -247,7 +247,7 @@ namespace Hosting
             UnixAddressVariant = DetectUnixAddressVariant();
             // The values assigned above are the Linux defaults. On any other host the BSD values
             // replace them, and sendfile switches to the BSD calling form.
-            if (!HostEnvironment.IsLinux())
+            if (!Platform.IsLinux())
             {
                 MsgNoSignal = 131072;
                 ONonBlock = 4;
@@ -262,7 +262,7 @@ namespace Hosting
             }
             // The optional os.def file is read after the platform defaults, so any value it gives
             // wins over both the Linux and BSD choices.
-            String path = HostEnvironment.GetBaseDirectory() + "os.def";
+            String path = Platform.GetBaseDirectory() + "os.def";
             if (File.Exists(path))
             {
                 using (FileStream stream = File.Open(path, FileMode.Open, FileAccess.Read))
@@ -638,7 +638,7 @@ namespace Hosting
                 while (true)
                 {
                     attempts++;
-                    long start = HostEnvironment.GetMilliseconds();
+                    long start = Platform.getNowUnixTimeMs();
                     // A timeout (0) fails immediately. A poll error is retried only while more
                     // than 10 ms remain and for fewer than 3 attempts, and only for EINTR or
                     // EAGAIN.
@@ -654,7 +654,7 @@ namespace Hosting
                     }
                     // The remaining timeout shrinks by the time spent in each poll, so retries do
                     // not extend the total wait.
-                    timeout -= (int)(HostEnvironment.GetMilliseconds() - start);
+                    timeout -= (int)(Platform.getNowUnixTimeMs() - start);
                     if (timeout > 10 && attempts < 3)
                     {
                         errno = Stdlib.GetLastError();
@@ -829,6 +829,20 @@ namespace Hosting
             return SetSockOpt(socket, IpProtoTcp, TcpNoDelay, &value, 4);
         }
 
+        /// <summary>
+        /// BSD's SO_NOSIGPIPE. Linux has no such socket option: there every send passes
+        /// MsgNoSignal and the process ignores SIGPIPE, so 0 is returned without a system call.
+        /// </summary>
+        public static unsafe int SetNoSigpipe(int socket, bool enabled)
+        {
+            if (Platform.IsLinux())
+            {
+                return 0;
+            }
+            int value = enabled ? 1 : 0;
+            return SetSockOpt(socket, SolSocket, 0x1022, &value, 4);
+        }
+
         public static unsafe int GetNoDelay(int socket, ref bool enabled)
         {
             int value = 0;
@@ -855,7 +869,7 @@ namespace Hosting
         /// </summary>
         public static unsafe int SetCork(int socket, bool enabled)
         {
-            if (!HostEnvironment.IsLinux())
+            if (!Platform.IsLinux())
             {
                 return -1;
             }
@@ -869,7 +883,7 @@ namespace Hosting
 
         public static unsafe int GetCork(int socket, ref bool enabled)
         {
-            if (!HostEnvironment.IsLinux())
+            if (!Platform.IsLinux())
             {
                 return -1;
             }
@@ -1282,7 +1296,7 @@ namespace Hosting
             {
                 return -1;
             }
-            return TlsNative.Write(handle, buffer, offset, count);
+            return OpenSslNative.SslWrite(handle, buffer + offset, count);
         }
 
         public static unsafe int Receive(int socket, byte[] buffer, int offset, int count, ref int error)
@@ -1347,7 +1361,7 @@ namespace Hosting
             {
                 return -1;
             }
-            return TlsNative.Read(handle, buffer, offset, count);
+            return OpenSslNative.SslRead(handle, buffer + offset, count);
         }
 
         public static unsafe int Receive(IntPtr handle, byte[] buffer, int offset, int count)
@@ -1415,7 +1429,7 @@ namespace Hosting
             while (true)
             {
                 attempts++;
-                received = TlsNative.Peek(handle, buffer, count);
+                received = OpenSslNative.SslPeek(handle, buffer, count);
                 if (received >= 0)
                 {
                     break;
@@ -1466,7 +1480,7 @@ namespace Hosting
             fds[0].events = PollEvents.POLLIN | PollEvents.POLLHUP;
             while (true)
             {
-                long start = HostEnvironment.GetMilliseconds();
+                long start = Platform.getNowUnixTimeMs();
                 int result = Syscall.poll(fds, 1u, timeout);
                 if (result > 0)
                 {
@@ -1492,7 +1506,7 @@ namespace Hosting
                     default:
                         return -1;
                 }
-                int elapsed = (int)(HostEnvironment.GetMilliseconds() - start);
+                int elapsed = (int)(Platform.getNowUnixTimeMs() - start);
                 timeout -= elapsed;
                 if (timeout < 5)
                 {
@@ -1519,7 +1533,7 @@ namespace Hosting
             fds[0].events = PollEvents.POLLOUT | PollEvents.POLLHUP;
             while (true)
             {
-                long start = HostEnvironment.GetMilliseconds();
+                long start = Platform.getNowUnixTimeMs();
                 int result = Syscall.poll(fds, 1u, timeout);
                 if (result > 0)
                 {
@@ -1543,7 +1557,7 @@ namespace Hosting
                     default:
                         return -1;
                 }
-                int elapsed = (int)(HostEnvironment.GetMilliseconds() - start);
+                int elapsed = (int)(Platform.getNowUnixTimeMs() - start);
                 timeout -= elapsed;
                 if (timeout <= 5)
                 {
@@ -1561,7 +1575,7 @@ namespace Hosting
         /// </summary>
         public static unsafe int SetDeferAccept(int socket, int seconds)
         {
-            if (!HostEnvironment.IsLinux())
+            if (!Platform.IsLinux())
             {
                 return 0;
             }
@@ -1584,7 +1598,7 @@ namespace Hosting
 
         public static unsafe int GetDeferAccept(int socket)
         {
-            if (!HostEnvironment.IsLinux())
+            if (!Platform.IsLinux())
             {
                 return 0;
             }

@@ -47,11 +47,11 @@ namespace Hosting
 			// empty, uses state2.conf.
 			if (!string.IsNullOrEmpty(monoVer) && monoVer.StartsWith("v4"))
 			{
-				cValue = Path.GetFullPath(Platform.getApplicationPath() + "state4.conf");
+				cValue = Path.GetFullPath(Platform.GetBaseDirectory() + "state4.conf");
 			}
 			else
 			{
-				cValue = Path.GetFullPath(Platform.getApplicationPath() + "state2.conf");
+				cValue = Path.GetFullPath(Platform.GetBaseDirectory() + "state2.conf");
 			}
 
 			if (!File.Exists(cValue))
@@ -167,7 +167,7 @@ namespace Hosting
 
 			if (!string.IsNullOrEmpty(v))
 			{
-				exeFile = Path.Combine(Platform.getApplicationPath(), "jwss");
+				exeFile = Path.Combine(Platform.GetBaseDirectory(), "jwss");
 			}
 
 			var ret = 0;

@@ -14,29 +14,29 @@ namespace Hosting
 
         public static unsafe int SendPointerMessage(int socket, int descriptor, void* data, int length)
         {
-            SocketNative.IoVector vector = new SocketNative.IoVector { A = data, ez = (System.UIntPtr)(ulong)length };
+            SocketNative.IoVector vector = new SocketNative.IoVector { Base = data, Length = (System.UIntPtr)(ulong)length };
             SocketNative.ControlMessage control = new SocketNative.ControlMessage();
             // The control buffer holds exactly one control message carrying a single descriptor.
             // The same size is given as the header's control length.
-            control.A = (System.UIntPtr)(ulong)sizeof(SocketNative.ControlMessage);
-            control.fg = SocketNative.ew;
-            control.a = 1;
-            control.B = descriptor;
+            control.Length = (System.UIntPtr)(ulong)sizeof(SocketNative.ControlMessage);
+            control.Level = SocketNative.SolSocket;
+            control.Type = 1;
+            control.Data = descriptor;
             SocketNative.MessageHeader header = new SocketNative.MessageHeader();
-            header.A = null;
-            header.fa = 0;
-            header.fb = &vector;
-            header.fc = (System.UIntPtr)1;
-            header.fe = &control;
-            header.a = (System.UIntPtr)(ulong)sizeof(SocketNative.ControlMessage);
-            header.ff = 0;
+            header.Name = null;
+            header.NameLength = 0;
+            header.IoVectors = &vector;
+            header.IoVectorCount = (System.UIntPtr)1;
+            header.Control = &control;
+            header.ControlLength = (System.UIntPtr)(ulong)sizeof(SocketNative.ControlMessage);
+            header.Flags = 0;
             int attempts = 0;
             int result;
             Mono.Unix.Native.Errno errno;
             while (true)
             {
                 attempts++;
-                result = SocketNative.a(socket, &header, SocketNative.i);
+                result = SocketNative.SendMessage(socket, &header, SocketNative.MsgNoSignal);
                 // The send is tried at most 50 times, back to back with no delay. After the last
                 // try the negative result is returned as it is.
                 if (result >= 0 || attempts >= 50)
@@ -66,27 +66,27 @@ namespace Hosting
 
         public static unsafe int ReceivePointerMessage(int socket, ref int descriptor, void* data, int length)
         {
-            SocketNative.IoVector vector = new SocketNative.IoVector { A = data, ez = (System.UIntPtr)(ulong)length };
+            SocketNative.IoVector vector = new SocketNative.IoVector { Base = data, Length = (System.UIntPtr)(ulong)length };
             SocketNative.MessageHeader header = new SocketNative.MessageHeader();
-            header.fb = &vector;
-            header.fc = (System.UIntPtr)1;
-            header.A = null;
-            header.fa = 0;
+            header.IoVectors = &vector;
+            header.IoVectorCount = (System.UIntPtr)1;
+            header.Name = null;
+            header.NameLength = 0;
             SocketNative.ControlMessage control = new SocketNative.ControlMessage();
-            header.fe = &control;
-            header.a = (System.UIntPtr)(ulong)sizeof(SocketNative.ControlMessage);
-            header.ff = 0;
+            header.Control = &control;
+            header.ControlLength = (System.UIntPtr)(ulong)sizeof(SocketNative.ControlMessage);
+            header.Flags = 0;
             // The control fields are zeroed before receiving, so a message arriving without a
             // descriptor leaves them failing the check below.
-            control.A = (System.UIntPtr)0;
-            control.fg = 0;
-            control.a = 0;
+            control.Length = (System.UIntPtr)0;
+            control.Level = 0;
+            control.Type = 0;
             int attempts = 0;
             int result;
             while (true)
             {
                 attempts++;
-                result = SocketNative.A(socket, &header, SocketNative.i);
+                result = SocketNative.ReceiveMessage(socket, &header, SocketNative.MsgNoSignal);
                 // The receive is tried at most 16 times, sleeping 1 ms between retries, so it
                 // gives up after roughly 16 ms of temporary errors.
                 if (result >= 0 || attempts >= 16)
@@ -107,13 +107,13 @@ namespace Hosting
             // The descriptor is reported as 0 whenever the receive failed or the control part does
             // not hold exactly one item of the expected type. Callers must treat 0 as "none", even
             // when data bytes were read.
-            if (result < 0 || control.fg != SocketNative.ew || control.a != 1)
+            if (result < 0 || control.Level != SocketNative.SolSocket || control.Type != 1)
             {
                 descriptor = 0;
                 return result;
             }
 
-            descriptor = control.B;
+            descriptor = control.Data;
             return result;
         }
     }

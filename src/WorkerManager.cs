@@ -810,9 +810,9 @@ namespace Hosting
    Syscall.close(i);
 			}
 
-			SocketNative.SetSocketHighPerformance(Fd, 3000L);
+			SocketNative.SetReceiveTimeout(Fd, 3000L);
 
-			SocketNative.SetSocketSendTimeout(Fd, 3000L);
+			SocketNative.SetSendTimeout(Fd, 3000L);
 
 			if (!string.IsNullOrEmpty(rootPath))
 			{
@@ -860,7 +860,7 @@ namespace Hosting
 
 				if (!string.IsNullOrEmpty(v))
 				{
-					exeFile = Path.Combine(Platform.getApplicationPath(), "jwss");
+					exeFile = Path.Combine(Platform.GetBaseDirectory(), "jwss");
 					// Cleared so the worker itself does not see the self-running marker.
 					Environment.SetEnvironmentVariable("__RENVERO_SELF_RUNNING", null);
 				}
@@ -921,15 +921,15 @@ namespace Hosting
 			{
 				// Both old socket ends are closed before a new pair is made, so descriptors are
 				// not leaked on restart.
-				SocketNative.SetSocketStringentError(handles[slotIndex].socketFd, 2);
-				SocketNative.closeSocket(handles[slotIndex].socketFd);
+				SocketNative.Shutdown(handles[slotIndex].socketFd, 2);
+				SocketNative.Close(handles[slotIndex].socketFd);
 				handles[slotIndex].socketFd = 0;
 			}
 
 			if (handles[slotIndex].peerFd > 0)
 			{
-				SocketNative.SetSocketStringentError(handles[slotIndex].peerFd, 2);
-				SocketNative.closeSocket(handles[slotIndex].peerFd);
+				SocketNative.Shutdown(handles[slotIndex].peerFd, 2);
+				SocketNative.Close(handles[slotIndex].peerFd);
 				handles[slotIndex].peerFd = 0;
 			}
 
@@ -995,18 +995,18 @@ namespace Hosting
 		/// <returns>true, 创建成功</returns>
 		private static bool createSocketPair(ref int Fd, ref int childFd)
 		{
-			if (!SocketNative.getSocketPairOfLoopback(ref Fd, ref childFd))
+			if (!SocketNative.CreateSocketPair(ref Fd, ref childFd))
 			{
 				return false;
 			}
 
-			SocketNative.SetSocketHighPerformance(Fd, 3000L);
-			SocketNative.SetSocketSendTimeout(Fd, 3000L);
-			SocketNative.SetSocketNoSigpipe(Fd, true);
-			SocketNative.SetSocketHighPerformance(childFd, 3000L);
-			SocketNative.SetSocketSendTimeout(childFd, 3000L);
-			SocketNative.SetSocketNoSigpipe(childFd, true);
-			SocketNative.SetSocketLingerNeedCompute(Fd, false);
+			SocketNative.SetReceiveTimeout(Fd, 3000L);
+			SocketNative.SetSendTimeout(Fd, 3000L);
+			SocketNative.SetNoSigpipe(Fd, true);
+			SocketNative.SetReceiveTimeout(childFd, 3000L);
+			SocketNative.SetSendTimeout(childFd, 3000L);
+			SocketNative.SetNoSigpipe(childFd, true);
+			SocketNative.SetBlocking(Fd, false);
 			return true;
 		}
 
