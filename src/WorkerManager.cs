@@ -445,7 +445,8 @@ namespace Hosting
 			}
 
 			// SIGTERM first, then the process is polled up to 35 times at 180 ms intervals (about
-			// 6.3 s) before SIGKILL.
+			// 6.3 s) before SIGKILL. An exited child stays a zombie that still answers kill(pid, 0)
+			// until it is reaped, so each poll reaps first.
 			while (Syscall.kill(pid, Signum.SIGTERM) == -1)
 			{
 				if (Stdlib.GetLastError() == Errno.EINTR)
@@ -461,6 +462,11 @@ namespace Hosting
 			for (var i = 0; i < 35; i++)
 			{
 				Thread.Sleep(180);
+				if (Syscall.waitpid(pid, out ret, WaitOptions.WNOHANG) == pid)
+				{
+					return;
+				}
+
 				if (Syscall.kill(pid, 0) != 0)
 				{
 					var nr = Stdlib.GetLastError();
