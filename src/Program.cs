@@ -572,9 +572,9 @@ namespace Hosting {
                     break;
                 }
 
-                // Heartbeat: with state.Ticks = 100 and the clock at 116, the gap of 16 exceeds 15
-                // and maintenance runs.
-                if ((Platform.getNowUnixTime() - state.Ticks) > 15L) {
+                // Heartbeat: with state.Ticks = 100 and the clock at 115, the gap of 15 reaches 15
+                // and maintenance runs, so three 5 s waits make one round.
+                if ((Platform.getNowUnixTime() - state.Ticks) >= 15L) {
                     RunMaintenance(ref state);
                 }
             }
