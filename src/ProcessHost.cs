@@ -361,7 +361,7 @@ namespace Hosting
 			{
 				if (varlist.IndexOf(n) != -1)
 				{
-					tval = Environment.GetEnvironmentVariable(n);
+					tval = Environment.GetEnvironmentVariable(n.Substring(1));
 					if (!string.IsNullOrEmpty(tval))
 					{
 						varlist = varlist.Replace(n, tval);
