@@ -158,6 +158,24 @@ namespace Hosting.Tests
         }
 
         /// <summary>
+        /// The environment a process was started with.
+        /// </summary>
+        public static Dictionary<string, string> Environment(int pid)
+        {
+            return File.ReadAllText("/proc/" + pid + "/environ").Split(new[] { '\0' }, StringSplitOptions.RemoveEmptyEntries)
+                .ToDictionary(e => e.Substring(0, e.IndexOf('=')), e => e.Substring(e.IndexOf('=') + 1));
+        }
+
+        /// <summary>
+        /// The real user id a process runs as.
+        /// </summary>
+        public static int UserId(int pid)
+        {
+            var line = File.ReadAllLines("/proc/" + pid + "/status").First(l => l.StartsWith("Uid:"));
+            return int.Parse(line.Split(new[] { '\t' }, StringSplitOptions.RemoveEmptyEntries)[1]);
+        }
+
+        /// <summary>
         /// One HTTP request to 127.0.0.1 on that port; returns the whole reply.
         /// </summary>
         public static string Get(int port, string path = "/")
