@@ -20,6 +20,7 @@ namespace Hosting.Tests
     {
         public const string PidFile = "/var/run/jexus/renvero.pid";
         public readonly string Folder;
+        private static readonly Random random = new Random();
 
         public Server(string conf, params string[] sites)
         {
@@ -47,14 +48,14 @@ namespace Hosting.Tests
         }
 
         /// <summary>
-        /// A port above 20000 that nothing holds.
+        /// A port above 20000 that nothing holds, below the range the kernel picks client ports
+        /// from (32768 up), since the server kills whatever holds a port it binds.
         /// </summary>
         public static int FreePort()
         {
-            var random = new Random();
             while (true)
             {
-                var port = random.Next(20001, 40000);
+                var port = random.Next(20001, 32768);
                 try
                 {
                     var listener = new TcpListener(IPAddress.Any, port);
