@@ -59,7 +59,7 @@ namespace Hosting.Tests
     {
         private static RenveroConfig Load(string text)
         {
-            var dir = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"))).FullName;
+            var dir = Build.TempFolder();
             try
             {
                 File.WriteAllText(Path.Combine(dir, "renvero.conf"), text);
@@ -123,7 +123,7 @@ namespace Hosting.Tests
         [Fact]
         public void MissingFileThrows()
         {
-            var dir = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"))).FullName;
+            var dir = Build.TempFolder();
             try
             {
                 Assert.Throws<Exception>(() => new RenveroConfig(dir));
@@ -139,7 +139,7 @@ namespace Hosting.Tests
     {
         private static SiteConfig Load(params string[] files)
         {
-            var dir = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"))).FullName;
+            var dir = Build.TempFolder();
             try
             {
                 for (var i = 0; i < files.Length; i += 2)

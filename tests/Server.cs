@@ -24,7 +24,7 @@ namespace Hosting.Tests
 
         public Server(string conf, params string[] sites)
         {
-            Folder = Path.Combine(Path.GetTempPath(), "renvero-" + Guid.NewGuid().ToString("N"));
+            Folder = Build.TempFolder("renvero-");
             Copy(Build.OutDir, Folder);
             File.Delete(Path.Combine(Folder, "siteconf", "default"));
             File.WriteAllText(Path.Combine(Folder, "renvero.conf"), "SiteConfigDir=siteconf\nSiteLogDir=log\n" + conf);
@@ -36,14 +36,13 @@ namespace Hosting.Tests
 
         private static void Copy(string from, string to)
         {
-            Directory.CreateDirectory(to);
             foreach (var file in Directory.GetFiles(from))
             {
                 File.Copy(file, Path.Combine(to, Path.GetFileName(file)));
             }
             foreach (var dir in Directory.GetDirectories(from))
             {
-                Copy(dir, Path.Combine(to, Path.GetFileName(dir)));
+                Copy(dir, Directory.CreateDirectory(Path.Combine(to, Path.GetFileName(dir))).FullName);
             }
         }
 
@@ -134,28 +133,19 @@ namespace Hosting.Tests
         public static List<int> Children(string title)
         {
             var parent = Pid.ToString();
-            var pids = new List<int>();
-            foreach (var dir in Directory.GetDirectories("/proc"))
+            return AllProcesses().Where(pid =>
             {
-                int pid;
-                if (!int.TryParse(Path.GetFileName(dir), out pid))
-                {
-                    continue;
-                }
                 try
                 {
-                    var stat = File.ReadAllText(dir + "/stat");
-                    if (stat.Substring(stat.LastIndexOf(')') + 4).StartsWith(parent + " ") && Alive(pid)
-                        && File.ReadAllText(dir + "/cmdline").StartsWith(title))
-                    {
-                        pids.Add(pid);
-                    }
+                    var stat = File.ReadAllText("/proc/" + pid + "/stat");
+                    return stat.Substring(stat.LastIndexOf(')') + 4).StartsWith(parent + " ") && Alive(pid)
+                        && File.ReadAllText("/proc/" + pid + "/cmdline").StartsWith(title);
                 }
                 catch (IOException)
                 {
+                    return false;
                 }
-            }
-            return pids;
+            }).ToList();
         }
 
         /// <summary>
@@ -196,16 +186,19 @@ namespace Hosting.Tests
         /// </summary>
         public List<int> Processes()
         {
-            var pids = new List<int>();
+            return AllProcesses().Where(pid => UnixPath.TryReadLink("/proc/" + pid + "/cwd") == Folder && Alive(pid)).ToList();
+        }
+
+        private static IEnumerable<int> AllProcesses()
+        {
             foreach (var dir in Directory.GetDirectories("/proc"))
             {
                 int pid;
-                if (int.TryParse(Path.GetFileName(dir), out pid) && UnixPath.TryReadLink(dir + "/cwd") == Folder && Alive(pid))
+                if (int.TryParse(Path.GetFileName(dir), out pid))
                 {
-                    pids.Add(pid);
+                    yield return pid;
                 }
             }
-            return pids;
         }
 
         public void Dispose()
