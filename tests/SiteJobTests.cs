@@ -130,20 +130,22 @@ namespace Hosting.Tests
         [Fact]
         public void HostAssemblyBesideTheServerIsInstalledInTheGac()
         {
-            using (var server = new Server("", "site", "port=" + Server.FreePort() + "\n"))
+            // Every run of renvero.exe in that folder, the stop on Dispose too, installs the
+            // assembly, so it is removed from the GAC only after the server's folder is gone.
+            try
             {
-                Build.Run("sn", "-k host.snk", server.Folder);
-                File.WriteAllText(Path.Combine(server.Folder, "host.cs"), "public class Host {}");
-                Build.Run("mcs", "-target:library -keyfile:host.snk -out:jxAspx.dll host.cs", server.Folder);
-                try
+                using (var server = new Server("", "site", "port=" + Server.FreePort() + "\n"))
                 {
+                    Build.Run("sn", "-k host.snk", server.Folder);
+                    File.WriteAllText(Path.Combine(server.Folder, "host.cs"), "public class Host {}");
+                    Build.Run("mcs", "-target:library -keyfile:host.snk -out:jxAspx.dll host.cs", server.Folder);
                     server.Start();
                     Assert.Contains("Number of items = 1", Build.Run("gacutil", "-l jxAspx"));
                 }
-                finally
-                {
-                    Build.Run("gacutil", "-u jxAspx");
-                }
+            }
+            finally
+            {
+                Build.Run("gacutil", "-u jxAspx");
             }
         }
     }
