@@ -209,9 +209,9 @@ namespace Hosting {
                 return;
             }
 
-            DaemonLauncher.ReapChild();
-
             Thread.Sleep(200);
+
+            DaemonLauncher.ReapChild();
 
             try {
                 if (!string.IsNullOrEmpty(f.PhpFcgiPath)) {
