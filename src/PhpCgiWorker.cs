@@ -50,6 +50,7 @@ namespace Hosting {
       if (res > 0) {
         _dragonPid = res;
       } else {
+        this.Shutdown();
         throw new Exception("Create cgi wroker error.");
       }
 
@@ -234,7 +235,7 @@ namespace Hosting {
         }
       }
 
-      for (var i = 3; i < fd; i++) {
+      for (int i = 3, max = (int)Syscall.sysconf(SysconfName._SC_OPEN_MAX); i < max; i++) {
         if (i == pipefd) {
           continue;
         }
@@ -289,12 +290,18 @@ namespace Hosting {
 
         var address = SocketNative.CreateUnixAddress(ServerConstants.PhpServerSocketPath);
         if (SocketNative.Bind(fd, address, (uint)address.Length) != 0) {
+          SocketNative.Close(fd);
           throw new System.Net.Sockets.SocketException();
         }
       }
 
       _dragonSock = fd;
-      Syscall.chmod("/var/run/jexus/phpsvr", FilePermissions.S_IFSOCK | FilePermissions.S_IRWXU | FilePermissions.S_IRWXG | FilePermissions.S_IRWXO);
+      // The workers reach php-cgi as the configured user, so the socket is theirs and no one else's.
+      var user = string.IsNullOrEmpty(_workDir) ? null : Syscall.getpwnam(_workDir);
+      if (user != null) {
+        Syscall.chown("/var/run/jexus/phpsvr", (int)user.pw_uid, (int)user.pw_gid);
+      }
+      Syscall.chmod("/var/run/jexus/phpsvr", FilePermissions.S_IFSOCK | FilePermissions.S_IRWXU | FilePermissions.S_IRWXG);
     }
   }
 }

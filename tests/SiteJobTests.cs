@@ -115,6 +115,8 @@ namespace Hosting.Tests
             using (var server = new Server("httpd.user=nobody\nhttpd.processes=2\nphp-fcgi.set=/usr/bin/php-cgi,3\n", "site",
                 "port=" + Server.FreePort() + "\nAppHost={cmd=/bin/sleep 600; user=nobody}\n"))
             {
+                var script = Path.Combine(server.Folder, "answer.php");
+                File.WriteAllText(script, "<?php echo 6*7;");
                 server.Start();
                 var nobody = Syscall.getpwnam("nobody");
                 var processes = Server.Children("jexus: httpd worker").Concat(Server.Children(Php)).Concat(Server.Children("/bin/sleep")).ToList();
@@ -124,6 +126,13 @@ namespace Hosting.Tests
                 Assert.Equal(nobody.pw_dir, env["HOME"]);
                 Assert.Equal("nobody", env["USER"]);
                 Assert.Equal("nobody", env["LOGNAME"]);
+
+                // The FastCGI socket is the workers' user's alone, and that user reaches php-cgi.
+                Stat socket;
+                Assert.Equal(0, Syscall.stat("/var/run/jexus/phpsvr", out socket));
+                Assert.Equal(nobody.pw_uid, socket.st_uid);
+                Assert.Equal((FilePermissions)0, socket.st_mode & FilePermissions.S_IRWXO);
+                Assert.EndsWith("42", Build.Run("runuser", "-u nobody -- env SCRIPT_FILENAME=" + script + " REQUEST_METHOD=GET cgi-fcgi -bind -connect /var/run/jexus/phpsvr"));
             }
         }
 
