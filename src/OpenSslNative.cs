@@ -4,6 +4,7 @@ using System.Text;
 using System.Runtime.InteropServices;
 using System.Security;
 using System.Collections.Concurrent;
+using System.Linq;
 using System.Threading;
 using Mono.Unix.Native;
 
@@ -319,6 +320,11 @@ namespace Hosting
         private static IntPtr DefCtx_1024 = IntPtr.Zero;
         private static IntPtr DefCtx_2048 = IntPtr.Zero;
         internal static IntPtr DefaultContext = IntPtr.Zero;
+        // Native code keeps these callbacks for the life of the process, so their delegates must live as long.
+        private static readonly Func<IntPtr, int, int, IntPtr> generateKeyCallback = OnGenerateKeyCallback;
+        private static readonly Func<IntPtr, IntPtr, IntPtr, SniCallbackResult> serverNameCallback = OnServerNameCallback;
+        private static readonly Func<UIntPtr> threadIdCallback = pthread_self;
+        private static readonly Action<int, int, IntPtr, int> lockingCallback = ssl_locking_function;
         static OpenSslNative ()
         {
             dict_certs = new ConcurrentDictionary<string, IntPtr> ();
@@ -369,10 +375,10 @@ namespace Hosting
                 throw new Exception ("Check private key failure.");
             }
             
-            SSL_CTX_set_tmp_rsa_callback (ctx, OnGenerateKeyCallback);
+            SSL_CTX_set_tmp_rsa_callback (ctx, generateKeyCallback);
             
             // servername callback 
-            SetServerNameCallback (ctx, OnServerNameCallback);
+            SetServerNameCallback (ctx, serverNameCallback);
             
             SetSslProtocols (ctx, sslProtocols);
             SetSslCiphers (ctx, ciphers);
@@ -392,9 +398,10 @@ namespace Hosting
                     }else
                     {
                         IntPtr oldctx = dict_certs [host];
-                        bool isLast = ctx == DefaultContext;
-                        SslCtxFree (ctx);
+                        bool isLast = oldctx == DefaultContext;
                         dict_certs [host] = ctx;
+                        if(!dict_certs.Values.Contains (oldctx))
+                            SslCtxFree (oldctx);
                         if(isLast)
                             DefaultContext = ctx;
                     }
@@ -544,8 +551,8 @@ namespace Hosting
                 lockobjs [i] = Marshal.AllocHGlobal (40);
                 pthread_mutex_init (lockobjs[i], IntPtr.Zero);
             }
-            CRYPTO_set_id_callback (pthread_self);
-            CRYPTO_set_locking_callback (ssl_locking_function);
+            CRYPTO_set_id_callback (threadIdCallback);
+            CRYPTO_set_locking_callback (lockingCallback);
         }
         
         // the locking thread callback:
