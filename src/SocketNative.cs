@@ -258,6 +258,7 @@ namespace Hosting
                 SoSndTimeo = 4101;
                 SoRcvTimeo = 4102;
                 SoLinger = 128;
+                SoError = 4103;
                 sendFile = SendFileOnBsd;
             }
             // The optional os.def file is read after the platform defaults, so any value it gives
@@ -469,7 +470,8 @@ namespace Hosting
         public static unsafe int GetAvailableBytes(int socket, ref int available)
         {
             int value = 0;
-            int result = Ioctl(socket, 1074030207, &value);
+            // FIONREAD: 0x541B on Linux, 0x4004667F on BSD.
+            int result = Ioctl(socket, Platform.IsLinux() ? 0x541B : 1074030207, &value);
             available = value;
             return result;
         }
@@ -546,12 +548,12 @@ namespace Hosting
         /// </summary>
         public static int BindUnixDatagram(string path)
         {
+            byte[] address = CreateUnixAddress(path);
             int socket = Socket(AfUnix, (int)SockDgram, 0);
             if (socket < 3)
             {
                 throw new SocketException();
             }
-            byte[] address = CreateUnixAddress(path);
             if (Bind(socket, address, (uint)address.Length) != 0)
             {
                 Close(socket);
@@ -941,7 +943,12 @@ namespace Hosting
         {
             if (header == null || headerCount < 1)
             {
-                return SendFile(socket, file, ref fileOffset, fileRemaining);
+                int fileSent = SendFile(socket, file, ref fileOffset, fileRemaining);
+                if (fileSent > 0)
+                {
+                    fileRemaining -= fileSent;
+                }
+                return fileSent;
             }
             SetCork(socket, true);
             int sent = Send(socket, header, headerOffset, headerCount);
@@ -1038,15 +1045,16 @@ namespace Hosting
         }
 
         /// <summary>
-        /// TLS variant of the chunk copy, limited to 16384 bytes per call. Its other rules match
-        /// the plain-socket copy above.
+        /// TLS variant of the chunk copy, limited to 16384 bytes per call. It seeks at offset 0
+        /// too, so bytes left unsent are read again; its other rules match the plain-socket copy
+        /// above.
         /// </summary>
         public static unsafe int SendFileCopy(IntPtr handle, int file, ref long offset, long count)
         {
             byte[] buffer = new byte[Math.Min(16384L, count)];
             fixed (byte* ptr = buffer)
             {
-                if (offset > 0)
+                if (offset >= 0)
                 {
                     Syscall.lseek(file, offset, SeekFlags.SEEK_SET);
                 }
