@@ -117,6 +117,7 @@ namespace Hosting
 				sockName,
 				(uint)sockName.Length) != 0)
 			{
+				SocketNative.Close(st);
 				throw new SocketException();
 			}
 
