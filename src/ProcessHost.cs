@@ -18,7 +18,7 @@ namespace Hosting
 
 		private int _pid;
 		private SiteConfig.AppHostSettings _cfg;
-		private static long startTime;
+		private long startTime;
 
 		public SiteConfig.AppHostSettings Settings
 		{
@@ -133,8 +133,7 @@ namespace Hosting
 				}
 			}
 
-			// Runs in both processes; in the child, doFork only returns when execvp fails, leaving
-			// _pid as 0.
+			// In the child, doFork never returns: it runs the command or exits.
 			this._pid = doFork();
 		}
 
@@ -161,6 +160,8 @@ namespace Hosting
 				break;
 			}
 
+			int status;
+			Syscall.waitpid(this._pid, out status, 0);
 			this._pid = 0;
 		}
 
@@ -216,8 +217,9 @@ namespace Hosting
 			var pid = fork();
 			if (pid != 0)
 			{
-				// parent, fork returned the pid of the child
-				return pid;
+				// parent, fork returned the pid of the child; a failed fork gives 0, so the host is
+				// started again later
+				return Math.Max(pid, 0);
 			}
 
 			// child
@@ -230,20 +232,31 @@ namespace Hosting
 
 			if (!string.IsNullOrEmpty(Settings.WorkRoot))
 			{
-				Environment.CurrentDirectory = Settings.WorkRoot;
+				// A root that cannot be entered ends the child, like a command that cannot run.
+				try
+				{
+					Environment.CurrentDirectory = Settings.WorkRoot;
+				}
+				catch
+				{
+					Stdlib.exit(1);
+				}
 
 				// *nix
 				chdir(Settings.WorkRoot);
 
 			}
-			// fromFd is the lowest free descriptor, so everything from 4 up to it is open and
-			// inherited; those are closed, while 3 is left open.
+			// fromFd is kept for stdout and stderr below; every other inherited descriptor from 4
+			// up is closed, while 3 is left open.
 			var fromFd = Syscall.open("/dev/null", OpenFlags.O_RDWR, (FilePermissions)0);
 
 			// close FDs 4 and above
-   for (var i = 4; i < fromFd; i++)
+   for (int i = 4, max = (int)Syscall.sysconf(SysconfName._SC_OPEN_MAX); i < max; i++)
 			{
-				Syscall.close(i);
+				if (i != fromFd)
+				{
+					Syscall.close(i);
+				}
 			}
 
 			var err_fd = 0;
@@ -336,7 +349,8 @@ namespace Hosting
 				Environment.Exit(1);
 			}
 
-			// Only reached in a child whose exec failed; the caller then stores 0 as the pid.
+			// Only reached in a child whose exec failed, which ends here.
+			Stdlib.exit(1);
 			return 0;
 		}
 

@@ -67,9 +67,15 @@ namespace Hosting.Tests
         public void AppHostIsStartedAgainWithItsEnvironment()
         {
             using (var server = new Server("httpd.processes=1\n", "site",
-                "port=" + Server.FreePort() + "\nAppHost={cmd=/bin/sleep 600; env=GREETING=hi,PATH=$PATH,HOME=,JUNK}\n"))
+                "port=" + Server.FreePort() + "\nAppHost={cmd=/bin/sleep 600; env=GREETING=hi,PATH=$PATH,HOME=,JUNK}\n",
+                "broken", "port=" + Server.FreePort() + "\nAppHost={cmd=/no/such/program; root=/tmp}\n",
+                "lost", "port=" + Server.FreePort() + "\nAppHost={cmd=/bin/sleep 600; root=/no/such/folder}\n"))
             {
+                // A host that cannot start leaves no forked copy of the server running.
                 server.Start();
+                Assert.Contains("OK!", server.Command("--reapp lost"));
+                Wait.Until(() => !Server.Children("").Any(pid => File.ReadAllText("/proc/" + pid + "/cmdline").Contains("renvero.exe")),
+                    10, "no copy of the server among its children");
                 var app = Server.Children("/bin/sleep").Single();
                 var env = Server.Environment(app);
                 var port = int.Parse(env["APPHOST_PORT_site"]);
@@ -127,11 +133,15 @@ namespace Hosting.Tests
                 Assert.Equal("nobody", env["USER"]);
                 Assert.Equal("nobody", env["LOGNAME"]);
 
-                // The FastCGI socket is the workers' user's alone, and that user reaches php-cgi.
-                Stat socket;
-                Assert.Equal(0, Syscall.stat("/var/run/jexus/phpsvr", out socket));
-                Assert.Equal(nobody.pw_uid, socket.st_uid);
-                Assert.Equal((FilePermissions)0, socket.st_mode & FilePermissions.S_IRWXO);
+                // The FastCGI socket and the ASP.NET temp folder are the workers' user's alone, and
+                // that user reaches php-cgi.
+                foreach (var path in new[] { "/var/run/jexus/phpsvr", "/tmp/renvero-asp-temp" })
+                {
+                    Stat stat;
+                    Assert.Equal(0, Syscall.stat(path, out stat));
+                    Assert.Equal(nobody.pw_uid, stat.st_uid);
+                    Assert.Equal((FilePermissions)0, stat.st_mode & FilePermissions.S_IRWXO);
+                }
                 Assert.EndsWith("42", Build.Run("runuser", "-u nobody -- env SCRIPT_FILENAME=" + script + " REQUEST_METHOD=GET cgi-fcgi -bind -connect /var/run/jexus/phpsvr"));
             }
         }
