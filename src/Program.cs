@@ -70,7 +70,7 @@ namespace Hosting {
             }
         
             if (!Platform.IsAssemblyInstalled(d)) {
-                e = e && Platform.InstallAssembly(d);
+                e = Platform.InstallAssembly(d) && e;
             }
         
             return e;
@@ -176,8 +176,8 @@ namespace Hosting {
                 Environment.Exit(0);
             }
 
-            // The ASP.NET temp folder is rebuilt empty on every start and left world-accessible
-            // for the worker processes.
+            // The ASP.NET temp folder is rebuilt empty on every start and given to the workers'
+            // user, with no access for others.
             if (Directory.Exists("/tmp/renvero-asp-temp")) {
                 try {
                     Directory.Delete("/tmp/renvero-asp-temp", true);
@@ -187,7 +187,11 @@ namespace Hosting {
 
             try {
                 Directory.CreateDirectory("/tmp/renvero-asp-temp");
-                Syscall.chmod("/tmp/renvero-asp-temp", FilePermissions.ACCESSPERMS);
+                Passwd user = string.IsNullOrEmpty(f.RunAsUser) ? null : Syscall.getpwnam(f.RunAsUser);
+                if (user != null) {
+                    Syscall.chown("/tmp/renvero-asp-temp", (int)user.pw_uid, (int)user.pw_gid);
+                }
+                Syscall.chmod("/tmp/renvero-asp-temp", FilePermissions.S_IRWXU | FilePermissions.S_IRWXG);
             } catch {
                 WriteLog("*** Create asp.net temp folder failure.");
                 Environment.Exit(-1);
@@ -354,15 +358,17 @@ namespace Hosting {
                 }
             }
 
-            if (appHosts.Count > 0) {
-                foreach (string r3 in appHosts.Keys) {
-                    WriteLog("Stop AppHost: " + r3);
-                    ProcessHost r4 = appHosts[r3];
-                    if (r4 != null) {
-                        try {
-						r4.StopChild();
-					} catch {
-					}
+            lock ("sendcommandtohttpd") {
+                if (appHosts.Count > 0) {
+                    foreach (string r3 in appHosts.Keys) {
+                        WriteLog("Stop AppHost: " + r3);
+                        ProcessHost r4 = appHosts[r3];
+                        if (r4 != null) {
+                            try {
+							r4.StopChild();
+						} catch {
+						}
+                        }
                     }
                 }
             }
@@ -605,10 +611,13 @@ namespace Hosting {
                 WorkerManager.Maintain(out renveroPid);
             }
 
-            if (appHosts.Count > 0) {
-                foreach (ProcessHost e in appHosts.Values) {
-                    if (e != null) {
-                        e.RestartIfExited();
+            // The information channel's thread changes appHosts under this lock.
+            lock ("sendcommandtohttpd") {
+                if (appHosts.Count > 0) {
+                    foreach (ProcessHost e in appHosts.Values) {
+                        if (e != null) {
+                            e.RestartIfExited();
+                        }
                     }
                 }
             }
