@@ -79,7 +79,14 @@ namespace Hosting {
 					continue;
 				}
 				SiteEntry g = new SiteEntry ();
-				Dictionary <string, List <string>> dic = ConfigFileParser.ParseStream (fs);
+				Dictionary <string, List <string>> dic;
+				// The stream is closed once parsed, also when parsing throws.
+				try {
+					dic = ConfigFileParser.ParseStream (fs);
+				} finally {
+					fs.Close ();
+					fs.Dispose ();
+				}
 				str = ConfigFileParser.GetValue (dic, "root");
 				if (string.IsNullOrEmpty (str)) {
 					// Used when the file has no "root" value: it gives virtual path "/" and
@@ -227,10 +234,6 @@ namespace Hosting {
 					}
 					g.AppHost = fc;
                 }
-				// The stream is closed only after a normal parse; if parsing throws, the exception
-				// leaves this constructor with the stream still open.
-				fs.Close ();
-				fs.Dispose ();
 				try {
 					// Keys are file names, so a repeat does not normally occur; if Add throws, the
 					// entry is dropped without notice.
@@ -348,12 +351,12 @@ namespace Hosting {
 				if (!list.Contains (_))
 					list.Add (_);
             }
-			// Each distinct site port appears once. If any site uses HTTPS, 433 is added when it
+			// Each distinct site port appears once. If any site uses HTTPS, 443 is added when it
 			// is not already listed.
 			if (list.Count < 1 && !useHttps)
 				return null;
-			if (useHttps && !list.Contains (433))
-				list.Add (433);
+			if (useHttps && !list.Contains (443))
+				list.Add (443);
 			ports = list.ToArray ();
 			return ports;
 		}

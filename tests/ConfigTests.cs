@@ -176,6 +176,12 @@ namespace Hosting.Tests
         }
 
         [Fact]
+        public void HttpsAddsPort443()
+        {
+            Assert.Equal(new[] { 8080, 443 }, Load("a", "port=8080\nusehttps=yes\n").GetPorts());
+        }
+
+        [Fact]
         public void HostsDefaultToAny()
         {
             var sites = Load("a", "port=81\n", "b", "hosts=a.test, b.test\n");
