@@ -36,15 +36,16 @@ namespace Hosting {
         return;
       }
       Syscall.kill(childPid, Signum.SIGUSR1);
+      int status;
       for (var i = 0; i < 14; i++) {
         Thread.Sleep(150);
-        if (Syscall.kill(childPid, 0) != 0) {
+        if (Syscall.waitpid(childPid, out status, WaitOptions.WNOHANG) != 0) {
           break;
         }
       }
-      int status;
       if (Syscall.waitpid(childPid, out status, WaitOptions.WNOHANG) == 0) {
         Syscall.kill(childPid, Signum.SIGKILL);
+        Syscall.waitpid(childPid, out status, 0);
       }
       childPid = 0;
     }
@@ -96,7 +97,7 @@ namespace Hosting {
         }
       }
 
-      for (var i = 3; i < devnull; i++) {
+      for (int i = 3, max = (int)Syscall.sysconf(SysconfName._SC_OPEN_MAX); i < max; i++) {
         Syscall.close(i);
       }
 

@@ -81,6 +81,8 @@ namespace Hosting
 				break;
 			}
 
+			int status;
+			Syscall.waitpid(_pid, out status, 0);
 			_pid = 0;
 		}
 
@@ -144,7 +146,7 @@ namespace Hosting
 			}
 
 			// close FDs 3 and above (keep 0,1,2 following UNIX convention)
-			for (var i = 3; i < fd; i++)
+			for (int i = 3, max = (int)Syscall.sysconf(SysconfName._SC_OPEN_MAX); i < max; i++)
 			{
 				Syscall.close(i);
 			}

@@ -511,8 +511,8 @@ namespace Hosting
 			}
 
 			Thread.Sleep(20);
-			// Reaps any one exited child without blocking.
-			Syscall.waitpid(-1, out ret, WaitOptions.WNOHANG);
+			// Reaps the killed worker without blocking.
+			Syscall.waitpid(pid, out ret, WaitOptions.WNOHANG);
 		}
 
 		/// <summary>
@@ -801,7 +801,7 @@ namespace Hosting
 			}
 
 			// close FDs 3 and above (keep 0,1,2 following UNIX convention)
-			for (var i = 3; i < fd; i++)
+			for (int i = 3, max = (int)Syscall.sysconf(SysconfName._SC_OPEN_MAX); i < max; i++)
 			{
 				if (fds.Contains(i))
 				{

@@ -89,10 +89,10 @@ namespace Hosting.Tests
         /// <summary>
         /// Starts the server in the background, as its users do, and waits for its start-up line.
         /// </summary>
-        public Process Start()
+        public Process Start(string program = "mono", string args = "renvero.exe")
         {
             var started = Log.Split('\n').Count(l => l.Contains("start-up success"));
-            var process = Process.Start(new ProcessStartInfo("mono", "renvero.exe")
+            var process = Process.Start(new ProcessStartInfo(program, args)
             {
                 WorkingDirectory = Folder,
                 UseShellExecute = false,

@@ -95,6 +95,21 @@ namespace Hosting.Tests
         }
 
         [Fact]
+        public void DescriptorsTheServerInheritsReachNoChild()
+        {
+            using (var server = new Server("httpd.processes=1\nphp-fcgi.set=/usr/bin/php-cgi,3\n",
+                "site", "port=" + Server.FreePort() + "\nAppHost={cmd=/bin/sleep 600}\n"))
+            {
+                File.WriteAllText(Path.Combine(server.Folder, "state4.conf"), "");
+                var process = server.Start("bash", "-c \"exec mono renvero.exe 250</dev/null\"");
+                Assert.True(File.Exists("/proc/" + process.Id + "/fd/250"));
+                var children = Server.Children("");
+                Assert.Equal(5, children.Count);
+                Assert.All(children, pid => Assert.False(File.Exists("/proc/" + pid + "/fd/250")));
+            }
+        }
+
+        [Fact]
         public void NoSiteFileEndsTheStart()
         {
             using (var server = new Server(""))
