@@ -919,7 +919,9 @@ namespace Hosting {
             }
 
             if (f != 0) {
-                throw new Exception("renveroListener: Bind failed! errno=" + (int)Stdlib.GetLastError());
+                string error = "renveroListener: Bind failed! errno=" + (int)Stdlib.GetLastError();
+                SocketNative.Close(d);
+                throw new Exception(error);
             }
 
             SocketNative.SetDeferAccept(d, 3);
