@@ -74,8 +74,8 @@ namespace Hosting.Tests
                 // A host that cannot start leaves no forked copy of the server running.
                 server.Start();
                 Assert.Contains("OK!", server.Command("--reapp lost"));
-                Wait.Until(() => !Server.Children("").Any(pid => File.ReadAllText("/proc/" + pid + "/cmdline").Contains("renvero.exe")),
-                    10, "no copy of the server among its children");
+                var self = File.ReadAllText("/proc/" + Server.Pid + "/cmdline");
+                Wait.Until(() => Server.Children(self).Count == 0, 10, "no copy of the server among its children");
                 var app = Server.Children("/bin/sleep").Single();
                 var env = Server.Environment(app);
                 var port = int.Parse(env["APPHOST_PORT_site"]);
